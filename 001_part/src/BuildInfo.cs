@@ -5,5 +5,5 @@ internal static class BuildInfo {
     public const string EnrollmentStateName = "TallatixUnifiedClientCandidate";
     public const string InstallerLogStateName = "TallatixUnifiedInstallerLogs";
     public const string ProductTitle = "TALLATIX Unified Candidate";
-    public const string NativeOidcProfileSha256 = "6579DFEF666118D66F7CAC57A8B991F69E1B26A23ECC63F12ADD7AC5AC868C6B";
+    public const string NativeOidcProfileSha256 = "8A261590A38B9ED6577FE013F0EE11D319DBAF19AB707972D113A9C702604C26";
 }

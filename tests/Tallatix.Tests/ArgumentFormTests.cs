@@ -20,6 +20,15 @@ public class ArgumentFormTests
         Assert.Equal("{\"schema\":\"tallatix.client-update-result.v1\",\"status\":\"disabled\",\"reason\":\"update_channel_disabled\"}", output.Trim());
     }
 
+    // Mono reports session 0 and a non-interactive process, which both programs refuse.
+    [Fact]
+    public void Accepted_forms_stop_at_the_interactive_session_check()
+    {
+        string output;
+        Assert.Equal(Programs.ExitCode(1633), Programs.Run("TallatixLauncher.exe", "--startup --automatic", Programs.TemporaryFolder(), out output));
+        Assert.Equal(Programs.ExitCode(1633), Programs.Run("TallatixSetup.exe", "/quiet /check", Programs.TemporaryFolder(), out output));
+    }
+
     [Fact]
     public void Setup_refuses_an_unknown_argument_with_87_and_logs_it()
     {

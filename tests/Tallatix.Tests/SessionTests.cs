@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Xunit;
 
 [Collection("services")]
@@ -15,21 +14,13 @@ public class SessionTests
         return Native.Coordinator(profile, path, Native.Load(path));
     }
 
-    static string SignedIn(NativeLoginProfile profile)
-    {
-        string path = Path.Combine(Programs.TemporaryFolder(), "enrollment.dpapi");
-        var pending = Launcher.CreatePendingEnrollment(profile);
-        Native.Save(path, pending);
-        Native.SignIn(profile, Native.Coordinator(profile, path, pending));
-        return path;
-    }
-
     [Fact]
     public void Expiring_session_refreshes_at_the_identity_provider_and_renews_the_grant()
     {
         var profile = Native.Profile;
         using (new StandIns()) {
-            string path = SignedIn(profile);
+            string path;
+            Native.SignedIn(profile, out path);
             var before = Native.Load(path);
             using (var pipe = Native.Pipe(profile, Expiring(profile, path))) {
                 var reply = pipe.Handle("session", -1, false);
@@ -49,7 +40,8 @@ public class SessionTests
     {
         var profile = Native.Profile;
         using (new StandIns()) {
-            string path = SignedIn(profile);
+            string path;
+            Native.SignedIn(profile, out path);
             var auth = (Dictionary<string, object>)Native.Load(path)["email_auth"];
             var endpoints = (NativeOidcEndpoints)Native.Call(typeof(EmailLogin), "Discover", profile, false);
             Native.Call(typeof(EmailLogin), "Request", endpoints.Revocation, "client_id=" + profile.ClientId + "&token=" + Uri.EscapeDataString((string)auth["refresh_token"]));
@@ -63,7 +55,7 @@ public class SessionTests
     {
         var profile = Native.Profile;
         string path;
-        using (new StandIns()) path = SignedIn(profile);
+        using (new StandIns()) Native.SignedIn(profile, out path);
         Assert.Equal("temporarily_unavailable", Expiring(profile, path).Session(false, -1)["status"]);
         Assert.Equal("active", Native.Load(path)["auth_state"]);
     }

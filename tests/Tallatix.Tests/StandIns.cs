@@ -141,14 +141,21 @@ internal static class Native
         });
     }
 
-    // A fresh enrollment file, signed in and with this device authorized through the pipe.
-    internal static NativeSessionCoordinator Enrolled(NativeLoginProfile profile, out string path)
+    // A fresh enrollment file, signed in; its device is still pending.
+    internal static NativeSessionCoordinator SignedIn(NativeLoginProfile profile, out string path)
     {
         path = Path.Combine(Programs.TemporaryFolder(), "enrollment.dpapi");
         var pending = Launcher.CreatePendingEnrollment(profile);
         Save(path, pending);
         var coordinator = Coordinator(profile, path, pending);
         SignIn(profile, coordinator);
+        return coordinator;
+    }
+
+    // A fresh enrollment file, signed in and with this device authorized through the pipe.
+    internal static NativeSessionCoordinator Enrolled(NativeLoginProfile profile, out string path)
+    {
+        var coordinator = SignedIn(profile, out path);
         using (var pipe = Pipe(profile, coordinator))
             Assert.Equal("ready", pipe.Handle("authorize_device", -1, true)["status"]);
         return coordinator;

@@ -215,11 +215,11 @@ internal sealed class NativeSessionCoordinator {
             } catch (ReleaseNotAvailableException releaseError) {
                 return NativeFeedback.Reply(releaseError, "regional");
             } catch (SessionLoginRequiredException) {
-                lock (gate) return RequireLogin();
+                lock (gate) return mutationEpoch != epoch ? CurrentNonRefreshStatus() : RequireLogin();
             } catch (System.Security.Cryptography.CryptographicException) {
-                lock (gate) return RequireLogin();
+                lock (gate) return mutationEpoch != epoch ? CurrentNonRefreshStatus() : RequireLogin();
             } catch (InvalidDataException) {
-                lock (gate) return RequireLogin();
+                lock (gate) return mutationEpoch != epoch ? CurrentNonRefreshStatus() : RequireLogin();
             } catch { lock (gate) { return Status("temporarily_unavailable"); } }
         }
         finally {

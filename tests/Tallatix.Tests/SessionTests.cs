@@ -6,12 +6,12 @@ using Xunit;
 public class SessionTests
 {
     // A signed-in enrollment whose app grant ends within the renewal window, reopened as on start.
-    static NativeSessionCoordinator Expiring(NativeLoginProfile profile, string path)
+    static NativeSessionCoordinator Expiring(NativeLoginProfile profile, string path, Action duringRenewal = null)
     {
         var saved = Native.Load(path);
         saved["user_expires_at"] = EmailLogin.UnixNow() + 30;
         Native.Save(path, saved);
-        return Native.Coordinator(profile, path, Native.Load(path));
+        return Native.Coordinator(profile, path, Native.Load(path), duringRenewal);
     }
 
     [Fact]
@@ -32,6 +32,20 @@ public class SessionTests
             Assert.NotEqual(before["user_token"], after["user_token"]);
             Assert.NotEqual(((Dictionary<string, object>)before["email_auth"])["refresh_token"], ((Dictionary<string, object>)after["email_auth"])["refresh_token"]);
             Assert.False(after.ContainsKey("renew_pending"));
+        }
+    }
+
+    [Fact]
+    public void Sign_out_while_the_grant_is_renewed_stays_signed_out()
+    {
+        var profile = Native.Profile;
+        using (new StandIns()) {
+            string path;
+            Native.SignedIn(profile, out path);
+            NativeSessionCoordinator coordinator = null;
+            coordinator = Expiring(profile, path, () => coordinator.Logout());
+            Assert.Equal("logged_out", coordinator.Session(false, -1)["status"]);
+            Assert.Equal("logged_out", Native.Load(path)["auth_state"]);
         }
     }
 

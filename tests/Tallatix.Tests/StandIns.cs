@@ -60,11 +60,13 @@ internal static class Native
     internal static void Save(string path, Dictionary<string, object> state) { Call(typeof(Launcher), "SaveEnrollment", path, state); }
     internal static Dictionary<string, object> Load(string path) { return (Dictionary<string, object>)Call(typeof(Launcher), "LoadEnrollment", path); }
 
-    // The coordinator with the delegates Main gives it, persisting through SaveEnrollment.
-    internal static NativeSessionCoordinator Coordinator(NativeLoginProfile profile, string path, Dictionary<string, object> data)
+    // The coordinator with the delegates Main gives it, persisting through SaveEnrollment;
+    // duringRenewal stands for what the user does while the grant renewal is on its way.
+    internal static NativeSessionCoordinator Coordinator(NativeLoginProfile profile, string path, Dictionary<string, object> data, Action duringRenewal = null)
     {
         return new NativeSessionCoordinator(data, EmailLogin.UnixNow, s => Save(path, s), s => EmailLogin.Refresh(profile, s),
             (s, a) => {
+                if (duringRenewal != null) duringRenewal();
                 var r = Launcher.Api(profile.Endpoint, "/v1/control/auth/renew", (string)s["user_token"],
                     Launcher.IdentityRenewBody(profile, a, Convert.ToInt64(s["generation"]), s.ContainsKey("renew_rotation_nonce") ? s["renew_rotation_nonce"] as string : null));
                 Launcher.ValidateAppGrant(profile, r); return r;

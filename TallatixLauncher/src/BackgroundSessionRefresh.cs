@@ -31,9 +31,9 @@ internal sealed class BackgroundSessionRefresh : IDisposable
         bool deadlineAhead = false;
         lock (gate)
         {
-            long startupExpiry = renewalAt();
-            if (startupExpiry <= 0) Interlocked.Exchange(ref initialContinuationDone, 1);
-            else if (startupExpiry > clock()) deadlineAhead = true;
+            long renewal = renewalAt();
+            if (renewal <= 0) Interlocked.Exchange(ref initialContinuationDone, 1);
+            else if (renewal > clock()) deadlineAhead = true;
             RearmLocked(false);
         }
         if (deadlineAhead) ThreadPool.QueueUserWorkItem(delegate { CompleteInitialCheck(); });
@@ -60,7 +60,7 @@ internal sealed class BackgroundSessionRefresh : IDisposable
     }
     public void Rearm(bool resetAttempt = false)
     {
-        bool runMaintenance = false;
+        bool completeInitialCheck = false;
         lock (gate)
         {
             RearmLocked(resetAttempt);
@@ -70,10 +70,10 @@ internal sealed class BackgroundSessionRefresh : IDisposable
                 && onInitialCheckCompleted != null
                 && Interlocked.CompareExchange(ref initialContinuationDone, 0, 0) == 0)
             {
-                runMaintenance = true;
+                completeInitialCheck = true;
             }
         }
-        if (runMaintenance)
+        if (completeInitialCheck)
         {
             ThreadPool.QueueUserWorkItem(delegate { CompleteInitialCheck(); });
         }

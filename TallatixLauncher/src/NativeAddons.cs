@@ -162,7 +162,7 @@ internal sealed class NativeSessionPipe : IDisposable {
         shellHash = HashWithMetadata(shellPath, out shellHashLength, out shellHashWriteUtcTicks);
         login = signIn; authorizeDevice = authorize; revokeDevice = revoke; freshEnrollment = fresh;
         updateCheck = checkUpdate; this.cancelUpdate = cancelUpdate;
-        byte[] nonce = new byte[MaxConcurrentHandlers];
+        byte[] nonce = new byte[32];
         using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
         Nonce = Convert.ToBase64String(nonce); Array.Clear(nonce, 0, nonce.Length);
         for (int i = 0; i < Instances; i++) ArmListener();
@@ -211,9 +211,9 @@ internal sealed class NativeSessionPipe : IDisposable {
         return status;
     }
     string UpdateText(string status, string reason) {
-        bool public_state = RemoteUpdate.NoticeStatus == status;
-        string authored = public_state ? RemoteUpdate.NoticeText : null;
-        return !string.IsNullOrEmpty(authored) ? authored : UpdateNotice.Text(status, RemoteUpdate.InstalledVersion, public_state ? RemoteUpdate.NoticeVersion : null, reason);
+        bool published = RemoteUpdate.NoticeStatus == status;
+        string authored = published ? RemoteUpdate.NoticeText : null;
+        return !string.IsNullOrEmpty(authored) ? authored : UpdateNotice.Text(status, RemoteUpdate.InstalledVersion, published ? RemoteUpdate.NoticeVersion : null, reason);
     }
     Dictionary<string, object> UpdateReply() {
         string status = CheckUpdate();
@@ -256,7 +256,7 @@ internal sealed class NativeSessionPipe : IDisposable {
         if (operation == "logout" || operation == "switch_account" || operation == "revoke_device") {
             if (RemoteUpdate.IsCancellable && cancelUpdate != null) { try { cancelUpdate(); } catch { } }
         }
-        Dictionary<string, object> generic_result;
+        Dictionary<string, object> reply;
         switch (operation) {
             case "session":
             case "renew": {
@@ -273,7 +273,7 @@ internal sealed class NativeSessionPipe : IDisposable {
                 EmailLogin.CancelPending();
                 Dictionary<string, object> current = owner.Snapshot();
                 Dictionary<string, object> signedIn = login(current, operation);
-                if (Launcher.SameAccount(current, signedIn)) { generic_result = owner.SignIn(delegate { return signedIn; }); break; }
+                if (Launcher.SameAccount(current, signedIn)) { reply = owner.SignIn(delegate { return signedIn; }); break; }
                 // Reauthentication as another account must not inherit either the
                 // saved session or any device this machine registered as the old one.
                 if (freshEnrollment == null) throw new InvalidDataException();
@@ -281,7 +281,7 @@ internal sealed class NativeSessionPipe : IDisposable {
                 // Server revocation is best-effort; the sign-out is signalled locally first.
                 if (revokeDevice != null) { try { owner.RevokeDevice(revokeDevice); } catch { } }
                 owner.Reset(freshEnrollment());
-                generic_result = owner.SignIn(delegate { return signedIn; });
+                reply = owner.SignIn(delegate { return signedIn; });
                 break;
             }
             case "switch_account":
@@ -292,11 +292,11 @@ internal sealed class NativeSessionPipe : IDisposable {
                 // Best-effort server+local revocation; sign-out is never blocked by the server.
                 if (revokeDevice != null) { try { owner.RevokeDevice(revokeDevice); } catch { } }
                 owner.Reset(freshEnrollment());
-                generic_result = owner.SignIn(delegate { return switched; });
+                reply = owner.SignIn(delegate { return switched; });
                 break;
             case "authorize_device":
                 if (authorizeDevice == null) throw new InvalidDataException();
-                generic_result = owner.AuthorizeDevice(authorizeDevice);
+                reply = owner.AuthorizeDevice(authorizeDevice);
                 break;
             case "revoke_device":
                 if (revokeDevice == null) throw new InvalidDataException();
@@ -313,8 +313,8 @@ internal sealed class NativeSessionPipe : IDisposable {
             }
         }
         NotifySessionChanged(operation == "login" || operation == "register" || operation == "enroll" || operation == "switch_account");
-        if ((string)generic_result["status"] == "ready" && generic_result.ContainsKey("device_id") && SignedIn != null) SignedIn();
-        return generic_result;
+        if ((string)reply["status"] == "ready" && reply.ContainsKey("device_id") && SignedIn != null) SignedIn();
+        return reply;
     }
     // Explicit per-user + LocalSystem ACL instead of the default pipe security.
     NamedPipeServerStream CreateServerPipe() {

@@ -74,9 +74,9 @@ internal static class ResilientHttp
             if (!NativeSessionCoordinator.NotSent(ex)) throw;
             FlushServicePoints(target, proxy);
             if (proxy != null) return sendOnce(null, true); // proxy -> direct
-            IWebProxy localProxy = ResolveProxy(target);    // direct -> proxy
-            if (localProxy == null) throw;
-            return sendOnce(localProxy, true);
+            IWebProxy fallbackProxy = ResolveProxy(target); // direct -> proxy
+            if (fallbackProxy == null) throw;
+            return sendOnce(fallbackProxy, true);
         }
     }
 }

@@ -367,7 +367,7 @@ internal sealed class DeviceLifetime : IDisposable
             }
             if (!posted) {
                 UInt32 windowPid;
-                UInt32 owner = (UInt32)(chat != IntPtr.Zero ? (Int32)GetWindowThreadProcessId(chat, out windowPid) : running.Threads[0].Id);
+                UInt32 owner = chat != IntPtr.Zero ? GetWindowThreadProcessId(chat, out windowPid) : (UInt32)running.Threads[0].Id;
                 PostThreadMessage(owner, 0x0012U, UIntPtr.Zero, IntPtr.Zero);
             }
             if (running.WaitForExit(5000)) { LastShellExit = new ClientExitResult(true, false, running.ExitCode, null);
@@ -408,7 +408,7 @@ internal sealed class DeviceLifetime : IDisposable
                 }
                 if (!posted) {
                     UInt32 windowPid;
-                    UInt32 owner = (UInt32)(chat != IntPtr.Zero ? (Int32)GetWindowThreadProcessId(chat, out windowPid) : shell.Threads[0].Id);
+                    UInt32 owner = chat != IntPtr.Zero ? GetWindowThreadProcessId(chat, out windowPid) : (UInt32)shell.Threads[0].Id;
                     posted = PostThreadMessage(owner, 0x0012U, UIntPtr.Zero, IntPtr.Zero);
                 }
                 if (!posted) return new ClientExitResult(false, false, null, null);

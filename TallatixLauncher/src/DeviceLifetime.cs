@@ -123,14 +123,14 @@ internal sealed class DeviceLifetime : IDisposable
     }
     private void Watch(Process process) { process.EnableRaisingEvents = true; process.Exited += delegate { QueueExit(process); }; if (process.HasExited) QueueExit(process); }
 
-    public Boolean DeviceRunning { get { Boolean running = false;
-        try { Monitor.Enter(exitGate, ref running);
+    public Boolean DeviceRunning { get { Boolean entered = false;
+        try { Monitor.Enter(exitGate, ref entered);
             return device != null && !device.HasExited; }
-        finally { if (running) Monitor.Exit(exitGate); } } }
-    public Boolean ShellRunning { get { Boolean running = false;
-        try { Monitor.Enter(exitGate, ref running);
+        finally { if (entered) Monitor.Exit(exitGate); } } }
+    public Boolean ShellRunning { get { Boolean entered = false;
+        try { Monitor.Enter(exitGate, ref entered);
             return shell != null && !shell.HasExited; }
-        finally { if (running) Monitor.Exit(exitGate); } } }
+        finally { if (entered) Monitor.Exit(exitGate); } } }
 
     public void PreventRestartForUpdate() { Boolean entered = false;
         try { Monitor.Enter(exitGate, ref entered); explicitStop = true; restart = null; }
